@@ -108,6 +108,22 @@ namespace Obrotro.RDPViewer.Tests
         }
 
         [Fact]
+        public void BoundsOffEveryScreenGiveEightyPercentOfTheWorkingArea()
+        {
+            Viewer.OnUiThread(() =>
+            {
+                string file = Viewer.File("Job placement off screen");
+                Viewer.Settings("Job placement off screen", s => s.WindowBounds = new Rectangle(-5000, -5000, 500, 400));
+                using (var listener = new Listener())
+                using (var viewer = listener.Connect(new Viewer("IcaFileContent=" + file)))
+                {
+                    Size area = Screen.PrimaryScreen.WorkingArea.Size;
+                    Assert.Equal(new Size((int)(area.Width * 0.8), (int)(area.Height * 0.8)), viewer.Form.Size);
+                }
+            });
+        }
+
+        [Fact]
         public void StoredStateDecidesFullScreenOnConnectAndIsWrittenOnClose()
         {
             Viewer.OnUiThread(() =>

@@ -1,7 +1,6 @@
 // Stand-in for the interop types of the RDP ActiveX control (MSTSCLib), which this machine lacks:
 // no COM, and no package serves them. Only the members that the viewer uses are here.
 using System;
-using System.Collections.Generic;
 
 namespace MSTSCLib
 {
@@ -47,20 +46,20 @@ namespace MSTSCLib
     /// </summary>
     public class MsRdpDeviceCollection : IMsRdpDeviceCollection
     {
-        private readonly List<IMsRdpDevice> devices = new List<IMsRdpDevice>();
+        private readonly IMsRdpDevice[] devices;
 
         public MsRdpDeviceCollection()
         {
             string offered = Environment.GetEnvironmentVariable("RDP_DEVICES") ?? "";
-            foreach (string entry in offered.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
+            devices = Array.ConvertAll(offered.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries), entry =>
             {
                 string[] parts = entry.Split('|');
-                devices.Add(new MsRdpDevice { DeviceDescription = parts[0], DeviceInstanceId = parts.Length > 1 ? parts[1] : "" });
-            }
+                return (IMsRdpDevice)new MsRdpDevice { DeviceDescription = parts[0], DeviceInstanceId = parts.Length > 1 ? parts[1] : "" };
+            });
         }
 
-        public uint DeviceCount { get { return (uint)devices.Count; } }
-        public IMsRdpDevice[] DeviceByIndex { get { return devices.ToArray(); } }
+        public uint DeviceCount { get { return (uint)devices.Length; } }
+        public IMsRdpDevice[] DeviceByIndex { get { return devices; } }
     }
 
     public class MsRdpDevice : IMsRdpDevice

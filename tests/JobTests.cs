@@ -94,10 +94,8 @@ namespace Obrotro.RDPViewer.Tests
         {
             Viewer.OnUiThread(() =>
             {
-                string file = Viewer.File("Job placement");
-                Viewer.Settings("Job placement", s => s.WindowBounds = new Rectangle(60, 50, 500, 400));
                 using (var listener = new Listener())
-                using (var viewer = listener.Connect(new Viewer("IcaFileContent=" + file)))
+                using (var viewer = listener.Connect(Viewer.Inline("Job placement", stored: s => s.WindowBounds = new Rectangle(60, 50, 500, 400))))
                 {
                     Assert.Equal(new Rectangle(60, 50, 500, 400), viewer.Form.Bounds);
                     viewer.Form.Bounds = new Rectangle(90, 70, 520, 410);
@@ -112,10 +110,8 @@ namespace Obrotro.RDPViewer.Tests
         {
             Viewer.OnUiThread(() =>
             {
-                string file = Viewer.File("Job placement off screen");
-                Viewer.Settings("Job placement off screen", s => s.WindowBounds = new Rectangle(-5000, -5000, 500, 400));
                 using (var listener = new Listener())
-                using (var viewer = listener.Connect(new Viewer("IcaFileContent=" + file)))
+                using (var viewer = listener.Connect(Viewer.Inline("Job placement off screen", stored: s => s.WindowBounds = new Rectangle(-5000, -5000, 500, 400))))
                 {
                     Size area = Screen.PrimaryScreen.WorkingArea.Size;
                     Assert.Equal(new Size((int)(area.Width * 0.8), (int)(area.Height * 0.8)), viewer.Form.Size);
@@ -130,10 +126,8 @@ namespace Obrotro.RDPViewer.Tests
             {
                 foreach (var state in new[] { InternalWindowStates.Windowed, InternalWindowStates.Maximized })
                 {
-                    string file = Viewer.File("Job state");
-                    Viewer.Settings("Job state", s => s.InternalWindowState = state);
                     using (var listener = new Listener())
-                    using (var viewer = listener.Connect(new Viewer("IcaFileContent=" + file)))
+                    using (var viewer = listener.Connect(Viewer.Inline("Job state", stored: s => s.InternalWindowState = state)))
                     {
                         Application.DoEvents();
                         if (state == InternalWindowStates.Maximized) viewer.Send(Viewer.WM_SIZE, Viewer.SIZE_MAXIMIZED);
@@ -150,11 +144,13 @@ namespace Obrotro.RDPViewer.Tests
         {
             Viewer.OnUiThread(() =>
             {
-                string file = Viewer.File("Job full screen");
-                Viewer.Settings("Job full screen", s => s.InternalWindowState = InternalWindowStates.Windowed);
-                Viewer.Settings("Job full screen", s => s.WindowBounds = new Rectangle(80, -100, 500, 400));
+                Action<ViewerSettings> stored = s =>
+                {
+                    s.InternalWindowState = InternalWindowStates.Windowed;
+                    s.WindowBounds = new Rectangle(80, -100, 500, 400);
+                };
                 using (var listener = new Listener())
-                using (var viewer = listener.Connect(new Viewer("IcaFileContent=" + file)))
+                using (var viewer = listener.Connect(Viewer.Inline("Job full screen", stored: stored)))
                 {
                     viewer.Send(Viewer.WM_SIZE, Viewer.SIZE_MAXIMIZED);
                     Assert.Equal(FormBorderStyle.None, viewer.Form.FormBorderStyle);
@@ -175,10 +171,8 @@ namespace Obrotro.RDPViewer.Tests
         {
             Viewer.OnUiThread(() =>
             {
-                string file = Viewer.File("Job minimise");
-                Viewer.Settings("Job minimise", s => s.InternalWindowState = InternalWindowStates.Windowed);
                 using (var listener = new Listener())
-                using (var viewer = listener.Connect(new Viewer("IcaFileContent=" + file)))
+                using (var viewer = listener.Connect(Viewer.Inline("Job minimise", stored: s => s.InternalWindowState = InternalWindowStates.Windowed)))
                 {
                     foreach (bool fullScreen in new[] { true, false })
                     {
@@ -207,9 +201,8 @@ namespace Obrotro.RDPViewer.Tests
                     Assert.True(Viewer.Pump(() => viewer.Form.IsDisposed));
                 }
 
-                string file = Viewer.File("Job close");
                 using (var listener = new Listener())
-                using (var viewer = listener.Connect(new Viewer("IcaFileContent=" + file)))
+                using (var viewer = listener.Connect(Viewer.Inline("Job close")))
                 {
                     viewer.Form.Bounds = new Rectangle(70, 60, 450, 350);
                     viewer.Form.Close();

@@ -52,9 +52,7 @@ namespace Obrotro.RDPViewer.Tests
         {
             Viewer.OnUiThread(() =>
             {
-                string file = Viewer.File("Rule single monitor");
-                Viewer.Settings("Rule single monitor", s => { s.SetSetting("SingleMonitorSession", true); return 0; });
-                using (var viewer = new Viewer("IcaFileContent=" + file).Show())
+                using (var viewer = Viewer.Inline("Rule single monitor", stored: s => s.SetSetting("SingleMonitorSession", true)).Show())
                 {
                     Assert.False(viewer.Control.UseMultimon);
                 }

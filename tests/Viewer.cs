@@ -59,9 +59,14 @@ namespace Obrotro.RDPViewer.Tests
             return "[ApplicationServers]\nDesk=\n\n[Desk]\nTitle=" + title + "\nAddress=" + address + "\nDomain=LAB\n" + lines;
         }
 
-        public static Viewer Inline(string title, string lines = "", string address = "127.0.0.1:3389")
+        /// <summary>
+        /// A viewer on inline file text, with the connection's settings first cleared, then set by stored.
+        /// </summary>
+        public static Viewer Inline(string title, string lines = "", string address = "127.0.0.1:3389", Action<ViewerSettings> stored = null)
         {
-            return new Viewer("IcaFileContent=" + File(title, lines, address));
+            string text = File(title, lines, address);
+            if (stored != null) Settings(title, s => { stored(s); return 0; });
+            return new Viewer("IcaFileContent=" + text);
         }
 
         /// <summary>

@@ -64,10 +64,10 @@ namespace Obrotro.RDPViewer
                 this.IcaFile = IniFile.LoadICAFile(dict["IcaFilePath"]);
             }
 
-            // An empty title falls back to the server section name. The resulting title names the
+            // A missing or empty title falls back to the server section name. The resulting title names the
             // per-connection registry key, so files with the same title share stored window state.
             var cTitle = this.IcaFile.GetValue(null /*use default section*/, "Title");
-            if (cTitle.Length == 0) cTitle = this.IcaFile.ServerSection;
+            if (string.IsNullOrEmpty(cTitle)) cTitle = this.IcaFile.ServerSection;
             ConnectionTitle = cTitle;
 
             rdpViewerSettings = new ViewerSettings(ConnectionTitle);
@@ -596,15 +596,12 @@ namespace Obrotro.RDPViewer
             }
             else if (m.Msg == /*WM_DEVICECHANGE*/ 0x0219)
             {
-                // Hands the change to the control as one 64-bit value, with LParam in the high
-                // half and WParam in the low half. For example, LParam 0x1 and WParam 0x7 give
-                // 0x0000000100000007. The change type is always 0.
+                // Hands the message's own values to the control: WParam the change type, LParam
+                // the pointer to the device data, at full pointer width.
                 MSTSCLib.IMsRdpClientNonScriptable rdpClient = ((MSTSCLib.IMsRdpClientNonScriptable)axMsRdpClient71.GetOcx());
-                ulong devicePointer = (uint)m.LParam.ToInt32();
-                devicePointer <<= 32;
-                devicePointer |= (uint)m.WParam.ToInt32();
-                long changeType = (long)0;
-                rdpClient.NotifyRedirectDeviceChange(devicePointer, changeType);
+                ulong changeType = (ulong)m.WParam.ToInt64();
+                long devicePointer = m.LParam.ToInt64();
+                rdpClient.NotifyRedirectDeviceChange(changeType, devicePointer);
             }
             else
             {

@@ -34,13 +34,16 @@ namespace Obrotro.RDPViewer.Tests
         }
 
         [Fact]
-        public void InlineTextWinsOverAPathAndAnEmptyTitleFallsBackToTheSection()
+        public void InlineTextWinsOverAPathAndAnEmptyOrMissingTitleFallsBackToTheSection()
         {
             Viewer.OnUiThread(() =>
             {
-                using (var viewer = new Viewer("IcaFilePath=/nonexistent/desk.ica", "IcaFileContent=" + Viewer.File("Job inline").Replace("Desk", "Job inline").Replace("Title=Job inline", "Title=")).Show())
+                foreach (string title in new[] { "Title=\n", "" })
                 {
-                    Assert.Equal("Job inline - Desktop Viewer (RDP)", viewer.Form.Text);
+                    using (var viewer = new Viewer("IcaFilePath=/nonexistent/desk.ica", "IcaFileContent=" + Viewer.File("Job inline").Replace("Desk", "Job inline").Replace("Title=Job inline\n", title)).Show())
+                    {
+                        Assert.Equal("Job inline - Desktop Viewer (RDP)", viewer.Form.Text);
+                    }
                 }
             });
         }
@@ -217,7 +220,7 @@ namespace Obrotro.RDPViewer.Tests
         }
 
         [Fact]
-        public void DeviceChangeReachesTheControlAsOneValue()
+        public void DeviceChangeReachesTheControlWithItsOwnValues()
         {
             Viewer.OnUiThread(() =>
             {
@@ -228,14 +231,14 @@ namespace Obrotro.RDPViewer.Tests
                 {
                     using (var viewer = Viewer.Inline("Job device change"))
                     {
-                        viewer.Send(0x0219 /*WM_DEVICECHANGE*/, 0x7, 0x1);
+                        viewer.Send(0x0219 /*WM_DEVICECHANGE*/, 0x8000, 0x123456789);
                     }
                 }
                 finally
                 {
                     Console.SetOut(console);
                 }
-                Assert.Contains("NotifyRedirectDeviceChange 0x0000000100000007 0", output.ToString());
+                Assert.Contains("NotifyRedirectDeviceChange 0x0000000000008000 4886718345", output.ToString());
             });
         }
     }

@@ -94,7 +94,7 @@ namespace Obrotro.RDPViewer.Tests
             return this;
         }
 
-        public void Send(int msg, int wParam, int lParam = 0)
+        public void Send(int msg, int wParam, long lParam = 0)
         {
             var message = Message.Create(Form.Handle, msg, (IntPtr)wParam, (IntPtr)lParam);
             var args = new object[] { message };

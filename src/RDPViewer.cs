@@ -83,13 +83,13 @@ namespace Obrotro.RDPViewer
             {
                 foreach (var screen in Screen.AllScreens)
                 {
-                    somethingConnected = somethingConnected || (storedWindowBounds ?? Rectangle.Empty).IntersectsWith(screen.Bounds);
+                    somethingConnected = somethingConnected || storedWindowBounds.Value.IntersectsWith(screen.Bounds);
                 }
             }
             if (somethingConnected)
             {
-                this.Bounds = storedWindowBounds ?? Rectangle.Empty;
-                StoredWindowBounds = storedWindowBounds ?? Rectangle.Empty;
+                this.Bounds = storedWindowBounds.Value;
+                StoredWindowBounds = storedWindowBounds.Value;
             }
             else
             {

@@ -381,7 +381,7 @@ namespace Obrotro.RDPViewer
             rdpViewerSettings.Commit();
 
             // Connected is compared as text, and "1" means a live session.
-            if ((this.axMsRdpClient71.Connected.ToString()) == "1")
+            if (this.axMsRdpClient71.Connected.ToString() == "1")
             {
                 this.axMsRdpClient71.Disconnect();
             }
@@ -598,10 +598,7 @@ namespace Obrotro.RDPViewer
             {
                 // Hands the message's own values to the control: WParam the change type, LParam
                 // the pointer to the device data, at full pointer width.
-                MSTSCLib.IMsRdpClientNonScriptable rdpClient = ((MSTSCLib.IMsRdpClientNonScriptable)axMsRdpClient71.GetOcx());
-                ulong changeType = (ulong)m.WParam.ToInt64();
-                long devicePointer = m.LParam.ToInt64();
-                rdpClient.NotifyRedirectDeviceChange(changeType, devicePointer);
+                ((MSTSCLib.IMsRdpClientNonScriptable)axMsRdpClient71.GetOcx()).NotifyRedirectDeviceChange((ulong)m.WParam.ToInt64(), m.LParam.ToInt64());
             }
             else
             {
@@ -903,8 +900,7 @@ namespace Obrotro.RDPViewer
         {
             try
             {
-                object enumValue = Enum.Parse(enumType, enumTextValue, true);
-                return enumValue;
+                return Enum.Parse(enumType, enumTextValue, true);
             }
             catch(ArgumentException)
             {

@@ -7,7 +7,7 @@ using Xunit;
 namespace Obrotro.RDPViewer.Tests
 {
     /// <summary>
-    /// The rules that the jobs rest on: reading the connection file, the address, and the settings.
+    /// The rules that the viewer rests on: reading the connection file, the address, and the settings.
     /// </summary>
     public class RuleTests
     {

@@ -11,9 +11,9 @@ using Xunit;
 namespace Obrotro.RDPViewer.Tests
 {
     /// <summary>
-    /// One test for each job of the viewer, through the form as Program builds it.
+    /// One test for each thing the viewer does, through the form as Program builds it.
     /// </summary>
-    public class JobTests
+    public class ViewerTests
     {
         [Fact]
         public void OpensASessionFromAFilePath()
@@ -21,11 +21,11 @@ namespace Obrotro.RDPViewer.Tests
             Viewer.OnUiThread(() =>
             {
                 string path = Path.GetTempFileName();
-                System.IO.File.WriteAllText(path, Viewer.File("Job path"));
+                System.IO.File.WriteAllText(path, Viewer.File("Viewer path"));
                 using (var listener = new Listener())
                 using (var viewer = listener.Connect(new Viewer("IcaFilePath=" + path)))
                 {
-                    Assert.Equal("Job path - Desktop Viewer (RDP)", viewer.Form.Text);
+                    Assert.Equal("Viewer path - Desktop Viewer (RDP)", viewer.Form.Text);
                     Assert.Equal("localhost", viewer.Control.Server);
                     Assert.Equal("LAB", viewer.Control.Domain);
                     Assert.Equal(Screen.FromRectangle(viewer.Form.Bounds).Bounds.Size, new Size(viewer.Control.DesktopWidth, viewer.Control.DesktopHeight));
@@ -40,9 +40,9 @@ namespace Obrotro.RDPViewer.Tests
             {
                 foreach (string title in new[] { "Title=\n", "" })
                 {
-                    using (var viewer = new Viewer("IcaFilePath=/nonexistent/desk.ica", "IcaFileContent=" + Viewer.File("Job inline").Replace("Desk", "Job inline").Replace("Title=Job inline\n", title)).Show())
+                    using (var viewer = new Viewer("IcaFilePath=/nonexistent/desk.ica", "IcaFileContent=" + Viewer.File("Viewer inline").Replace("Desk", "Viewer inline").Replace("Title=Viewer inline\n", title)).Show())
                     {
-                        Assert.Equal("Job inline - Desktop Viewer (RDP)", viewer.Form.Text);
+                        Assert.Equal("Viewer inline - Desktop Viewer (RDP)", viewer.Form.Text);
                     }
                 }
             });
@@ -53,7 +53,7 @@ namespace Obrotro.RDPViewer.Tests
         {
             Viewer.OnUiThread(() =>
             {
-                using (var viewer = Viewer.Inline("Job settings", "RDP-RedirectClipboard=Off\nRDP-RedirectDrives=yes\nRDP-RedirectDynamicDevices=On\nRDP-VideoPlaybackMode=2\nRDP-AudioCaptureRedirectionMode=1\n"))
+                using (var viewer = Viewer.Inline("Viewer settings", "RDP-RedirectClipboard=Off\nRDP-RedirectDrives=yes\nRDP-RedirectDynamicDevices=On\nRDP-VideoPlaybackMode=2\nRDP-AudioCaptureRedirectionMode=1\n"))
                 {
                     var settings = viewer.Control.AdvancedSettings8;
                     settings.RedirectClipboard = true;
@@ -79,7 +79,7 @@ namespace Obrotro.RDPViewer.Tests
                 Environment.SetEnvironmentVariable("RDP_DEVICES", "USB Camera|USB\\VID_1;Scanner|USB\\VID_2;Printer|LPT1");
                 try
                 {
-                    using (var viewer = Viewer.Inline("Job devices", "RDP-RedirectDevice-0=USB Camera\nRDP-RedirectDevice-1= LPT1 \nRDP-RedirectDevice-3=Scanner\n").Show())
+                    using (var viewer = Viewer.Inline("Viewer devices", "RDP-RedirectDevice-0=USB Camera\nRDP-RedirectDevice-1= LPT1 \nRDP-RedirectDevice-3=Scanner\n").Show())
                     {
                         IMsRdpDevice[] devices = viewer.Control.DeviceCollection.DeviceByIndex;
                         Assert.Equal(new[] { true, false, true }, Array.ConvertAll(devices, d => d.RedirectionState));
@@ -98,12 +98,12 @@ namespace Obrotro.RDPViewer.Tests
             Viewer.OnUiThread(() =>
             {
                 using (var listener = new Listener())
-                using (var viewer = listener.Connect(Viewer.Inline("Job placement", stored: s => s.WindowBounds = new Rectangle(60, 50, 500, 400))))
+                using (var viewer = listener.Connect(Viewer.Inline("Viewer placement", stored: s => s.WindowBounds = new Rectangle(60, 50, 500, 400))))
                 {
                     Assert.Equal(new Rectangle(60, 50, 500, 400), viewer.Form.Bounds);
                     viewer.Form.Bounds = new Rectangle(90, 70, 520, 410);
                     viewer.Send(0x0232 /*WM_EXITSIZEMOVE*/, 0);
-                    Assert.Equal(new Rectangle(90, 70, 520, 410), Viewer.Settings("Job placement", s => s.WindowBounds));
+                    Assert.Equal(new Rectangle(90, 70, 520, 410), Viewer.Settings("Viewer placement", s => s.WindowBounds));
                 }
             });
         }
@@ -114,7 +114,7 @@ namespace Obrotro.RDPViewer.Tests
             Viewer.OnUiThread(() =>
             {
                 using (var listener = new Listener())
-                using (var viewer = listener.Connect(Viewer.Inline("Job placement off screen", stored: s => s.WindowBounds = new Rectangle(-5000, -5000, 500, 400))))
+                using (var viewer = listener.Connect(Viewer.Inline("Viewer placement off screen", stored: s => s.WindowBounds = new Rectangle(-5000, -5000, 500, 400))))
                 {
                     Size area = Screen.PrimaryScreen.WorkingArea.Size;
                     Assert.Equal(new Size((int)(area.Width * 0.8), (int)(area.Height * 0.8)), viewer.Form.Size);
@@ -130,14 +130,14 @@ namespace Obrotro.RDPViewer.Tests
                 foreach (var state in new[] { InternalWindowStates.Windowed, InternalWindowStates.Maximized })
                 {
                     using (var listener = new Listener())
-                    using (var viewer = listener.Connect(Viewer.Inline("Job state", stored: s => s.InternalWindowState = state)))
+                    using (var viewer = listener.Connect(Viewer.Inline("Viewer state", stored: s => s.InternalWindowState = state)))
                     {
                         Application.DoEvents();
                         if (state == InternalWindowStates.Maximized) viewer.Send(Viewer.WM_SIZE, Viewer.SIZE_MAXIMIZED);
                         Assert.Equal(state == InternalWindowStates.Maximized, viewer.Control.FullScreen);
                         viewer.Form.Close();
                     }
-                    Assert.Equal(state, Viewer.Settings("Job state", s => s.InternalWindowState));
+                    Assert.Equal(state, Viewer.Settings("Viewer state", s => s.InternalWindowState));
                 }
             });
         }
@@ -153,7 +153,7 @@ namespace Obrotro.RDPViewer.Tests
                     s.WindowBounds = new Rectangle(80, -100, 500, 400);
                 };
                 using (var listener = new Listener())
-                using (var viewer = listener.Connect(Viewer.Inline("Job full screen", stored: stored)))
+                using (var viewer = listener.Connect(Viewer.Inline("Viewer full screen", stored: stored)))
                 {
                     viewer.Send(Viewer.WM_SIZE, Viewer.SIZE_MAXIMIZED);
                     Assert.Equal(FormBorderStyle.None, viewer.Form.FormBorderStyle);
@@ -175,7 +175,7 @@ namespace Obrotro.RDPViewer.Tests
             Viewer.OnUiThread(() =>
             {
                 using (var listener = new Listener())
-                using (var viewer = listener.Connect(Viewer.Inline("Job minimise", stored: s => s.InternalWindowState = InternalWindowStates.Windowed)))
+                using (var viewer = listener.Connect(Viewer.Inline("Viewer minimise", stored: s => s.InternalWindowState = InternalWindowStates.Windowed)))
                 {
                     foreach (bool fullScreen in new[] { true, false })
                     {
@@ -198,14 +198,14 @@ namespace Obrotro.RDPViewer.Tests
             Viewer.OnUiThread(() =>
             {
                 using (var listener = new Listener())
-                using (var viewer = listener.Connect(Viewer.Inline("Job close")))
+                using (var viewer = listener.Connect(Viewer.Inline("Viewer close")))
                 {
                     listener.Accepted.Close();
                     Assert.True(Viewer.Pump(() => viewer.Form.IsDisposed));
                 }
 
                 using (var listener = new Listener())
-                using (var viewer = listener.Connect(Viewer.Inline("Job close")))
+                using (var viewer = listener.Connect(Viewer.Inline("Viewer close")))
                 {
                     viewer.Form.Bounds = new Rectangle(70, 60, 450, 350);
                     viewer.Form.Close();
@@ -214,8 +214,8 @@ namespace Obrotro.RDPViewer.Tests
                     Assert.Equal(0, stream.Read(new byte[1], 0, 1));
                     Assert.Equal(0, viewer.Control.Connected);
                 }
-                Assert.Equal(new Rectangle(70, 60, 450, 350), Viewer.Settings("Job close", s => s.WindowBounds));
-                Assert.Equal(InternalWindowStates.Windowed, Viewer.Settings("Job close", s => s.InternalWindowState));
+                Assert.Equal(new Rectangle(70, 60, 450, 350), Viewer.Settings("Viewer close", s => s.WindowBounds));
+                Assert.Equal(InternalWindowStates.Windowed, Viewer.Settings("Viewer close", s => s.InternalWindowState));
             });
         }
 
@@ -229,7 +229,7 @@ namespace Obrotro.RDPViewer.Tests
                 Console.SetOut(output);
                 try
                 {
-                    using (var viewer = Viewer.Inline("Job device change"))
+                    using (var viewer = Viewer.Inline("Viewer device change"))
                     {
                         viewer.Send(0x0219 /*WM_DEVICECHANGE*/, 0x8000, 0x123456789);
                     }
